@@ -108,8 +108,8 @@ namespace AsposeBindings
 							{
 								opt.ImagesFolder = supplementaryArgs.savingImageFolder;
 								opt.ImageSavingCallback = new ImageSavingCB(
-										supplementaryArgs.baseFolder,
-										supplementaryArgs.baseFolder == null ? "" : supplementaryArgs.savingImageFolder);
+										supplementaryArgs.baseFolder == null ? "" : supplementaryArgs.baseFolder,
+										supplementaryArgs.savingImageFolder);
 							}
 							doc.Save(outputStream, opt);
 							break;
