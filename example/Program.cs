@@ -1,5 +1,4 @@
-// The native host's part, and no more: it hands the binding layer streams, format numbers and
-// native buffers, as the host does.
+// The native host's part: streams, format numbers and native buffers, as the host passes them.
 using System;
 using System.Drawing;
 using System.Drawing.Imaging;
@@ -17,18 +16,13 @@ static class Program
 	{
 		try
 		{
-			if (args.Length >= 5 && args[0] == "convert")
+			if (args[0] == "convert")
 			{
 				convert(args);
 			}
-			else if (args.Length == 6 && args[0] == "slides")
-			{
-				slides(args);
-			}
 			else
 			{
-				Console.Error.WriteLine("usage: convert IN INFMT OUT OUTFMT [SHEET] [IMAGES] | slides IN OUT.png INDEX WIDTH HEIGHT");
-				return 2;
+				slides(args);
 			}
 			return 0;
 		}
@@ -39,23 +33,15 @@ static class Program
 		}
 	}
 
-	/// <summary>
-	/// The file's bytes go through a native buffer into a StreamAdapter, as the host's do.
-	/// </summary>
+	// Through a native buffer into a StreamAdapter, as the host does.
 	static StreamAdapter load(string path)
 	{
 		var bytes = File.ReadAllBytes(path);
 		var buffer = Marshal.AllocHGlobal(bytes.Length);
 		var stream = new StreamAdapter();
-		try
-		{
-			Marshal.Copy(bytes, 0, buffer, bytes.Length);
-			stream.WriteEx(buffer, 0, bytes.Length);
-		}
-		finally
-		{
-			Marshal.FreeHGlobal(buffer);
-		}
+		Marshal.Copy(bytes, 0, buffer, bytes.Length);
+		stream.WriteEx(buffer, 0, bytes.Length);
+		Marshal.FreeHGlobal(buffer);
 		stream.Seek(0, 0);
 		return stream;
 	}
@@ -74,17 +60,11 @@ static class Program
 				supplementaryArgs, null);
 		var size = output.GetSize();
 		var buffer = Marshal.AllocHGlobal(size);
-		try
-		{
-			output.ReadEx(buffer, 0, size);
-			var bytes = new byte[size];
-			Marshal.Copy(buffer, bytes, 0, size);
-			File.WriteAllBytes(args[3], bytes);
-		}
-		finally
-		{
-			Marshal.FreeHGlobal(buffer);
-		}
+		var bytes = new byte[size];
+		output.ReadEx(buffer, 0, size);
+		Marshal.Copy(buffer, bytes, 0, size);
+		Marshal.FreeHGlobal(buffer);
+		File.WriteAllBytes(args[3], bytes);
 	}
 
 	static void slides(string[] args)
@@ -94,17 +74,8 @@ static class Program
 		Console.WriteLine($"slides: {view.getSlidesCount()}, size: {info.width} x {info.height}");
 		int index = int.Parse(args[3]), width = int.Parse(args[4]), height = int.Parse(args[5]);
 		var buffer = Marshal.AllocHGlobal(width * 4 * height);
-		try
-		{
-			view.renderSlideWithSizeEx(index, buffer, width * 4 * height, width, height);
-			using (var bitmap = new Bitmap(width, height, width * 4, PixelFormat.Format32bppArgb, buffer))
-			{
-				bitmap.Save(args[2], ImageFormat.Png);
-			}
-		}
-		finally
-		{
-			Marshal.FreeHGlobal(buffer);
-		}
+		view.renderSlideWithSizeEx(index, buffer, width * 4 * height, width, height);
+		new Bitmap(width, height, width * 4, PixelFormat.Format32bppArgb, buffer).Save(args[2], ImageFormat.Png);
+		Marshal.FreeHGlobal(buffer);
 	}
 }

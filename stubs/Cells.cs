@@ -1,6 +1,5 @@
-// Stand-in for Aspose.Cells, which is not served here: a workbook is its sheets of plain cells
-// (strings and numbers), read through ExcelDataReader or by the stand-in itself and written in plain
-// form, with only the members that src/SpreadsheetDocConverter.cs calls.
+// Stand-in for Aspose.Cells (not served here): sheets of strings and numbers read and written in
+// plain form, with the members that src/SpreadsheetDocConverter.cs calls.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -15,30 +14,22 @@ namespace Aspose.Cells
 
 	public enum SaveFormat { Xlsx, Xlsm, Xlsb, Pdf }
 
+	// Refuses every licence.
 	public class License
 	{
-		/// <summary>
-		/// The stand-in has no licensing: every licence is refused.
-		/// </summary>
 		public void SetLicense(Stream stream)
 		{
 			throw new InvalidOperationException("The stand-in accepts no licence.");
 		}
 	}
 
-	/// <summary>
-	/// Kept for the converter: the stand-in's PDF draws all text in one standard font, so these
-	/// settings change no output.
-	/// </summary>
+	// Kept, but the stand-in's PDF draws all text in one standard font: they change no output.
 	public static class FontConfigs
 	{
-		static readonly Dictionary<string, string[]> _substitutes = new Dictionary<string, string[]>();
-
 		public static bool PreferSystemFontSubstitutes { get; set; }
 
 		public static void SetFontSubstitutes(string originalFontName, string[] substituteFontNames)
 		{
-			_substitutes[originalFontName] = substituteFontNames;
 		}
 	}
 
@@ -59,9 +50,7 @@ namespace Aspose.Cells
 	public class Worksheet
 	{
 		internal readonly string name;
-		/// <summary>
-		/// Each cell is a string, a double or null.
-		/// </summary>
+		// Cells: a string, a double or null.
 		internal readonly List<List<object>> rows = new List<List<object>>();
 
 		internal Worksheet(string name)
@@ -69,9 +58,7 @@ namespace Aspose.Cells
 			this.name = name;
 		}
 
-		/// <summary>
-		/// An empty value adds nothing, so trailing empty rows and cells never appear.
-		/// </summary>
+		// Adds nothing for an empty value, so no trailing empty rows or cells.
 		internal void set(int row, int column, object value)
 		{
 			if (value == null || value as string == "")
@@ -89,9 +76,7 @@ namespace Aspose.Cells
 			rows[row][column] = value;
 		}
 
-		/// <summary>
-		/// The stand-in keeps no row heights, so every row already fits its content.
-		/// </summary>
+		// No row heights are kept, so every row already fits.
 		public void AutoFitRows(bool onlyAuto)
 		{
 		}
@@ -112,9 +97,7 @@ namespace Aspose.Cells
 		public bool HasMacro { get; private set; }
 		public WorksheetCollection Worksheets { get; } = new WorksheetCollection();
 
-		/// <summary>
-		/// The format is taken from the bytes.
-		/// </summary>
+		// The format comes from the bytes.
 		public Workbook(Stream stream)
 		{
 			var data = Shared.readAll(stream);
@@ -123,7 +106,7 @@ namespace Aspose.Cells
 			if (ole != null && (ole.ContainsKey("Workbook") || ole.ContainsKey("Book")))
 			{
 				FileFormat = FileFormatType.Excel97To2003;
-				IsDigitallySigned = ole.ContainsKey("_signatures") || ole.ContainsKey("_xmlsignatures");
+				IsDigitallySigned = Shared.signatures(ole.Keys).Any();
 				HasMacro = ole.ContainsKey("_VBA_PROJECT_CUR");
 				read(data);
 				return;
@@ -132,7 +115,7 @@ namespace Aspose.Cells
 			{
 				throw new NotSupportedException("Not a spreadsheet.");
 			}
-			IsDigitallySigned = zip.Keys.Any(k => k.StartsWith("_xmlsignatures/"));
+			IsDigitallySigned = Shared.signatures(zip.Keys).Any();
 			HasMacro = zip.TryGetValue("xl/vbaProject.bin", out _vbaProject);
 			if (zip.ContainsKey("xl/workbook.xml"))
 			{
@@ -178,9 +161,7 @@ namespace Aspose.Cells
 			}
 		}
 
-		/// <summary>
-		/// Each record is a type and a size, both 7-bit variable-length numbers, then the payload.
-		/// </summary>
+		// A type and a size, both 7-bit variable-length numbers, then the payload.
 		static List<(int type, byte[] data)> records(byte[] part)
 		{
 			var r = new List<(int, byte[])>();
@@ -214,7 +195,7 @@ namespace Aspose.Cells
 
 		void readXlsb(Dictionary<string, byte[]> zip)
 		{
-			var targets = XDocument.Parse(Encoding.UTF8.GetString(zip["xl/_rels/workbook.bin.rels"])).Root.Elements()
+			var targets = XDocument.Load(new MemoryStream(zip["xl/_rels/workbook.bin.rels"])).Root.Elements()
 					.ToDictionary(e => (string)e.Attribute("Id"), e => (string)e.Attribute("Target"));
 			var strings = zip.TryGetValue("xl/sharedStrings.bin", out var sst) ?
 					records(sst).Where(x => x.type == 19).Select(x => wideString(x.data, 1)).ToList() : new List<string>();
@@ -246,16 +227,12 @@ namespace Aspose.Cells
 			}
 		}
 
-		/// <summary>
-		/// Repeated rows and cells advance the position; only those that hold something are
-		/// written, so trailing empty ones drop out.
-		/// </summary>
 		void readOds(Dictionary<string, byte[]> zip)
 		{
 			XNamespace table = "urn:oasis:names:tc:opendocument:xmlns:table:1.0";
 			XNamespace office = "urn:oasis:names:tc:opendocument:xmlns:office:1.0";
 			XNamespace text = "urn:oasis:names:tc:opendocument:xmlns:text:1.0";
-			var content = XDocument.Parse(Encoding.UTF8.GetString(zip["content.xml"]));
+			var content = XDocument.Load(new MemoryStream(zip["content.xml"]));
 			foreach (var t in content.Descendants(table + "table"))
 			{
 				var sheet = new Worksheet((string)t.Attribute(table + "name"));
@@ -303,16 +280,12 @@ namespace Aspose.Cells
 			}
 		}
 
-		/// <summary>
-		/// TxtSaveOptions writes the active sheet only; the PDF has every sheet on Letter pages.
-		/// </summary>
 		public void Save(Stream stream, SaveOptions saveOptions)
 		{
 			if (saveOptions is TxtSaveOptions txt)
 			{
-				var bytes = Encoding.UTF8.GetBytes(string.Concat(Worksheets[Worksheets.ActiveSheetIndex].rows.Select(
+				Shared.writeText(stream, string.Concat(Worksheets[Worksheets.ActiveSheetIndex].rows.Select(
 						row => string.Join(txt.Separator, row.Select(cellText)) + "\r\n")));
-				stream.Write(bytes, 0, bytes.Length);
 			}
 			else
 			{
@@ -328,18 +301,12 @@ namespace Aspose.Cells
 
 		void saveXlsx(Stream stream, bool xlsm)
 		{
-			var types = new List<(string, string)> { ("xl/workbook.xml", xlsm ?
-					"application/vnd.ms-excel.sheet.macroEnabled.main+xml" : "application/vnd.openxmlformats-officedocument.spreadsheetml.sheet.main+xml") };
-			var rels = new List<(string, string)>();
-			var parts = new Dictionary<string, string>();
+			var parts = new List<(string, string, string, object)>();
 			var sheets = new StringBuilder();
 			for (var i = 0; i < Worksheets.Count; ++i)
 			{
-				var name = $"worksheets/sheet{i + 1}.xml";
-				types.Add(("xl/" + name, "application/vnd.openxmlformats-officedocument.spreadsheetml.worksheet+xml"));
-				rels.Add(("worksheet", name));
 				sheets.Append($"<sheet name=\"{Shared.xmlEscape(Worksheets[i].name)}\" sheetId=\"{i + 1}\" r:id=\"rId{i + 1}\"/>");
-				var xml = new StringBuilder($"<?xml version=\"1.0\" encoding=\"UTF-8\"?><worksheet xmlns=\"{SpreadsheetMl}\"><sheetData>");
+				var xml = new StringBuilder($"<worksheet xmlns=\"{SpreadsheetMl}\"><sheetData>");
 				var rows = Worksheets[i].rows;
 				for (var r = 0; r < rows.Count; ++r)
 				{
@@ -351,21 +318,17 @@ namespace Aspose.Cells
 					}
 					xml.Append("</row>");
 				}
-				parts["xl/" + name] = xml.Append("</sheetData></worksheet>").ToString();
+				parts.Add(($"xl/worksheets/sheet{i + 1}.xml", "application/vnd.openxmlformats-officedocument.spreadsheetml.worksheet+xml", "worksheet",
+						xml.Append("</sheetData></worksheet>").ToString()));
 			}
-			var binaries = new Dictionary<string, byte[]>();
 			if (xlsm && _vbaProject != null)
 			{
-				types.Add(("xl/vbaProject.bin", "application/vnd.ms-office.vbaProject"));
-				rels.Add(("http://schemas.microsoft.com/office/2006/relationships/vbaProject", "vbaProject.bin"));
-				binaries["xl/vbaProject.bin"] = _vbaProject;
+				parts.Add(("xl/vbaProject.bin", "application/vnd.ms-office.vbaProject", "http://schemas.microsoft.com/office/2006/relationships/vbaProject", _vbaProject));
 			}
-			parts["[Content_Types].xml"] = Shared.contentTypes(types.ToArray());
-			parts["_rels/.rels"] = Shared.relationships(("officeDocument", "xl/workbook.xml"));
-			parts["xl/workbook.xml"] = $"<?xml version=\"1.0\" encoding=\"UTF-8\"?><workbook xmlns=\"{SpreadsheetMl}\" xmlns:r=\"{Shared.relationshipsNs}\">" +
-					$"<bookViews><workbookView activeTab=\"{Worksheets.ActiveSheetIndex}\"/></bookViews><sheets>{sheets}</sheets></workbook>";
-			parts["xl/_rels/workbook.xml.rels"] = Shared.relationships(rels.ToArray());
-			Shared.writeZip(stream, parts, binaries);
+			Shared.writePackage(stream, "xl/workbook.xml", xlsm ? "application/vnd.ms-excel.sheet.macroEnabled.main+xml" :
+					"application/vnd.openxmlformats-officedocument.spreadsheetml.sheet.main+xml",
+					$"<workbook xmlns=\"{SpreadsheetMl}\" xmlns:r=\"{Shared.relationshipsNs}\">" +
+					$"<bookViews><workbookView activeTab=\"{Worksheets.ActiveSheetIndex}\"/></bookViews><sheets>{sheets}</sheets></workbook>", parts);
 		}
 
 		static byte[] record(int type, params byte[][] payload)
@@ -394,15 +357,10 @@ namespace Aspose.Cells
 
 		void saveXlsb(Stream stream)
 		{
-			var types = new List<(string, string)> { ("xl/workbook.bin", "application/vnd.ms-excel.sheet.binary.macroEnabled.main") };
-			var rels = new List<(string, string)>();
-			var parts = new Dictionary<string, byte[]>();
+			var parts = new List<(string, string, string, object)>();
 			var book = new List<byte>(record(131).Concat(record(143)));
 			for (var i = 0; i < Worksheets.Count; ++i)
 			{
-				var name = $"worksheets/sheet{i + 1}.bin";
-				types.Add(("xl/" + name, "application/vnd.ms-excel.worksheet"));
-				rels.Add(("worksheet", name));
 				book.AddRange(record(156, new byte[4], BitConverter.GetBytes(i + 1), wide($"rId{i + 1}"), wide(Worksheets[i].name)));
 				var sheet = new List<byte>(record(129).Concat(record(145)));
 				var rows = Worksheets[i].rows;
@@ -416,23 +374,16 @@ namespace Aspose.Cells
 								rows[r][c] is string s ? record(6, cell, wide(s)) : new byte[0]);
 					}
 				}
-				parts["xl/" + name] = sheet.Concat(record(146)).Concat(record(130)).ToArray();
+				parts.Add(($"xl/worksheets/sheet{i + 1}.bin", "application/vnd.ms-excel.worksheet", "worksheet", sheet.Concat(record(146)).Concat(record(130)).ToArray()));
 			}
-			parts["xl/workbook.bin"] = book.Concat(record(144)).Concat(record(132)).ToArray();
-			Shared.writeZip(stream, new Dictionary<string, string>
-			{
-				["[Content_Types].xml"] = Shared.contentTypes(types.ToArray()),
-				["_rels/.rels"] = Shared.relationships(("officeDocument", "xl/workbook.bin")),
-				["xl/_rels/workbook.bin.rels"] = Shared.relationships(rels.ToArray())
-			}, parts);
+			Shared.writePackage(stream, "xl/workbook.bin", "application/vnd.ms-excel.sheet.binary.macroEnabled.main",
+					book.Concat(record(144)).Concat(record(132)).ToArray(), parts);
 		}
 	}
 }
 
 namespace Aspose.Cells.Rendering
 {
-	/// <summary>
-	/// No compliance is the default, 0.
-	/// </summary>
+	// 0 is no compliance.
 	public enum PdfCompliance { PdfA1b = 1 }
 }

@@ -1,9 +1,9 @@
-// Stand-in code shared by the Aspose.Words, Aspose.Cells and Aspose.Slides stand-ins: zip and OLE
-// reading, zip writing, and a minimal PDF writer. It is not part of any of those libraries.
+// Stand-in helper for the Aspose.Words, Aspose.Cells and Aspose.Slides stand-ins: zip, OLE and PDF.
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.IO.Compression;
+using System.Linq;
 using System.Text;
 using OpenMcdf;
 
@@ -26,9 +26,7 @@ namespace Aspose
 			return m.ToArray();
 		}
 
-		/// <summary>
-		/// The entries of a zip by name, or null when the bytes are not a zip.
-		/// </summary>
+		// null when the bytes are not a zip.
 		public static Dictionary<string, byte[]> readZip(byte[] data)
 		{
 			if (data.Length < 4 || data[0] != 'P' || data[1] != 'K')
@@ -40,45 +38,13 @@ namespace Aspose
 			{
 				foreach (var e in zip.Entries)
 				{
-					using (var s = e.Open())
-					{
-						r[e.FullName] = readAll(s);
-					}
+					r[e.FullName] = readAll(e.Open());
 				}
 			}
 			return r;
 		}
 
-		/// <summary>
-		/// Leaves the caller's stream open: the caller rewinds it after the save.
-		/// </summary>
-		public static void writeZip(Stream output, IDictionary<string, string> texts, IDictionary<string, byte[]> binaries = null)
-		{
-			using (var zip = new ZipArchive(output, ZipArchiveMode.Create, true))
-			{
-				foreach (var e in texts)
-				{
-					addEntry(zip, e.Key, Encoding.UTF8.GetBytes(e.Value));
-				}
-				foreach (var e in binaries ?? new Dictionary<string, byte[]>())
-				{
-					addEntry(zip, e.Key, e.Value);
-				}
-			}
-		}
-
-		static void addEntry(ZipArchive zip, string name, byte[] data)
-		{
-			using (var s = zip.CreateEntry(name).Open())
-			{
-				s.Write(data, 0, data.Length);
-			}
-		}
-
-		/// <summary>
-		/// The root entries of an OLE compound file by name, with a stream's bytes or null for a
-		/// storage; null when the bytes are not an OLE file.
-		/// </summary>
+		// The root entries with a stream's bytes, or null for a storage; null when not an OLE file.
 		public static Dictionary<string, byte[]> readOle(byte[] data)
 		{
 			if (data.Length < 8 || System.BitConverter.ToUInt64(data, 0) != 0xE11AB1A1E011CFD0)
@@ -96,35 +62,60 @@ namespace Aspose
 			return r;
 		}
 
-		public const string relationshipsNs = "http://schemas.openxmlformats.org/officeDocument/2006/relationships";
-
-		/// <summary>
-		/// An Open Packaging content-types part: rels and xml by default, and an override a part.
-		/// </summary>
-		public static string contentTypes(params (string part, string type)[] overrides)
+		// Signature entries: of an OLE file at its root, of a zip under _xmlsignatures/.
+		public static IEnumerable<string> signatures(IEnumerable<string> names)
 		{
-			var r = new StringBuilder("<?xml version=\"1.0\" encoding=\"UTF-8\"?><Types xmlns=\"http://schemas.openxmlformats.org/package/2006/content-types\">" +
-					"<Default Extension=\"rels\" ContentType=\"application/vnd.openxmlformats-package.relationships+xml\"/><Default Extension=\"xml\" ContentType=\"application/xml\"/>");
-			foreach (var (part, type) in overrides)
-			{
-				r.Append($"<Override PartName=\"/{part}\" ContentType=\"{type}\"/>");
-			}
-			return r.Append("</Types>").ToString();
+			return names.Where(k => k == "_signatures" || k.StartsWith("_xmlsignatures"));
 		}
 
-		/// <summary>
-		/// A relationships part with ids rId1, rId2... in order. A type without a scheme is one of
-		/// the officeDocument relationship types.
-		/// </summary>
-		public static string relationships(params (string type, string target)[] targets)
+		public const string relationshipsNs = "http://schemas.openxmlformats.org/officeDocument/2006/relationships";
+
+		// An Open Packaging zip: the main part, and the parts related to it with ids rId1, rId2...
+		// in order; a relation without a scheme is an officeDocument one. A part's data is a
+		// string or bytes. Leaves the stream open: the converter rewinds it after the save.
+		public static void writePackage(Stream output, string main, string mainType, object mainData,
+				List<(string name, string type, string relation, object data)> parts)
 		{
-			var r = new StringBuilder("<?xml version=\"1.0\" encoding=\"UTF-8\"?><Relationships xmlns=\"http://schemas.openxmlformats.org/package/2006/relationships\">");
-			for (var i = 0; i < targets.Length; ++i)
+			var types = new StringBuilder($"<Types xmlns=\"http://schemas.openxmlformats.org/package/2006/content-types\">" +
+					"<Default Extension=\"rels\" ContentType=\"application/vnd.openxmlformats-package.relationships+xml\"/>" +
+					$"<Default Extension=\"xml\" ContentType=\"application/xml\"/><Override PartName=\"/{main}\" ContentType=\"{mainType}\"/>");
+			var folder = Path.GetDirectoryName(main);
+			var relations = new List<(string, string)>();
+			foreach (var part in parts)
+			{
+				types.Append($"<Override PartName=\"/{part.name}\" ContentType=\"{part.type}\"/>");
+				relations.Add((part.relation, Path.GetRelativePath(folder, part.name)));
+			}
+			parts.Add(("[Content_Types].xml", null, null, types.Append("</Types>").ToString()));
+			parts.Add(("_rels/.rels", null, null, relationships(new List<(string, string)> { ("officeDocument", main) })));
+			parts.Add(($"{folder}/_rels/{Path.GetFileName(main)}.rels", null, null, relationships(relations)));
+			parts.Add((main, null, null, mainData));
+			using (var zip = new ZipArchive(output, ZipArchiveMode.Create, true))
+			{
+				foreach (var part in parts)
+				{
+					using (var s = zip.CreateEntry(part.name).Open())
+					{
+						s.Write(part.data as byte[] ?? Encoding.UTF8.GetBytes((string)part.data));
+					}
+				}
+			}
+		}
+
+		static string relationships(List<(string type, string target)> targets)
+		{
+			var r = new StringBuilder("<Relationships xmlns=\"http://schemas.openxmlformats.org/package/2006/relationships\">");
+			for (var i = 0; i < targets.Count; ++i)
 			{
 				var type = targets[i].type.Contains(":") ? targets[i].type : relationshipsNs + "/" + targets[i].type;
 				r.Append($"<Relationship Id=\"rId{i + 1}\" Type=\"{type}\" Target=\"{targets[i].target}\"/>");
 			}
 			return r.Append("</Relationships>").ToString();
+		}
+
+		public static void writeText(Stream output, string text)
+		{
+			output.Write(Encoding.UTF8.GetBytes(text));
 		}
 
 		public static string xmlEscape(string s)
@@ -137,17 +128,12 @@ namespace Aspose
 			return d.ToString(CultureInfo.InvariantCulture);
 		}
 
-		/// <summary>
-		/// Writes each section's paragraphs on pages of its size in points, in Helvetica, wrapped
-		/// to the page width; a full page goes on to a new one of the same size. For PDF/A-1b
-		/// the catalog gets an XMP metadata stream that names part 1, conformance B.
-		/// </summary>
+		// Each section on pages of its size in points, text in Helvetica wrapped to the width.
 		public static void writePdf(Stream output, IEnumerable<(float width, float height, IEnumerable<string> paragraphs)> sections, bool pdfA)
 		{
 			const float margin = 36, fontSize = 11, leading = 14;
 			var objects = new List<string> { null, null, "<< /Type /Font /Subtype /Type1 /BaseFont /Helvetica /Encoding /WinAnsiEncoding >>" };
 			var kids = new StringBuilder();
-			var count = 0;
 			foreach (var (width, height, paragraphs) in sections)
 			{
 				var content = new StringBuilder();
@@ -157,7 +143,6 @@ namespace Aspose
 					objects.Add(stream("", content.ToString()));
 					objects.Add($"<< /Type /Page /Parent 2 0 R /MediaBox [0 0 {number(width)} {number(height)}] /Resources << /Font << /F1 3 0 R >> >> /Contents {objects.Count} 0 R >>");
 					kids.Append($"{objects.Count} 0 R ");
-					++count;
 					content.Clear();
 					y = height - margin;
 				}
@@ -171,13 +156,13 @@ namespace Aspose
 						}
 						y -= leading;
 						var text = line.Replace("\\", "\\\\").Replace("(", "\\(").Replace(")", "\\)");
-						content.Append($"BT /F1 {number(fontSize)} Tf {number(margin)} {number(y)} Td ({text}) Tj ET\n");
+						content.Append($"BT /F1 11 Tf 36 {number(y)} Td ({text}) Tj ET\n");
 					}
 				}
 				addPage();
 			}
 			objects[0] = "<< /Type /Catalog /Pages 2 0 R" + (pdfA ? $" /Metadata {objects.Count + 1} 0 R >>" : " >>");
-			objects[1] = $"<< /Type /Pages /Kids [{kids}] /Count {count} >>";
+			objects[1] = $"<< /Type /Pages /Kids [{kids}] /Count {(objects.Count - 3) / 2} >>";
 			if (pdfA)
 			{
 				objects.Add(stream("/Type /Metadata /Subtype /XML ", "<?xpacket begin=\"\" id=\"W5M0MpCehiHzreSzNTczkc9d\"?>" +
@@ -194,8 +179,7 @@ namespace Aspose
 				pdf.Append($"{i + 1} 0 obj\n{objects[i]}\nendobj\n");
 			}
 			pdf.Append($"{xref}trailer\n<< /Size {objects.Count + 1} /Root 1 0 R >>\nstartxref\n{pdf.Length}\n%%EOF\n");
-			var bytes = cp1252.GetBytes(pdf.ToString());
-			output.Write(bytes, 0, bytes.Length);
+			output.Write(cp1252.GetBytes(pdf.ToString()));
 		}
 
 		static string stream(string dictionary, string data)
@@ -203,9 +187,7 @@ namespace Aspose
 			return $"<< {dictionary}/Length {data.Length} >>\nstream\n{data}\nendstream";
 		}
 
-		/// <summary>
-		/// Breaks at spaces; width is in ems. Character widths are Helvetica's, roughly.
-		/// </summary>
+		// Width in ems; character widths are Helvetica's, roughly.
 		static IEnumerable<string> wrap(string text, float width)
 		{
 			var line = "";

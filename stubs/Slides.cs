@@ -1,6 +1,5 @@
-// Stand-in for Aspose.Slides, which is not served here: a presentation is its slide size and its
-// slides, each a list of text paragraphs, read and written in plain form and drawn as plain text,
-// with only the members that src/PresentationDocConverter.cs and src/PresentationView.cs call.
+// Stand-in for Aspose.Slides (not served here): slide size and text read, written and drawn in plain
+// form, with the members that src/PresentationDocConverter.cs and src/PresentationView.cs call.
 using System;
 using System.Collections.Generic;
 using System.Drawing;
@@ -16,11 +15,9 @@ namespace Aspose.Slides
 {
 	public enum FontSubstCondition { WhenInaccessible }
 
+	// Refuses every licence.
 	public class License
 	{
-		/// <summary>
-		/// The stand-in has no licensing: every licence is refused.
-		/// </summary>
 		public void SetLicense(Stream stream)
 		{
 			throw new InvalidOperationException("The stand-in accepts no licence.");
@@ -29,40 +26,24 @@ namespace Aspose.Slides
 
 	public class FontData
 	{
-		internal readonly string fontName;
-
-		internal FontData(string fontName)
-		{
-			this.fontName = fontName;
-		}
 	}
 
 	public class FontDataFactory
 	{
 		public FontData CreateFontData(string fontName)
 		{
-			return new FontData(fontName);
+			return new FontData();
 		}
 	}
 
+	// Only counted: the stand-in draws all text in one standard font, so rules change no output.
 	public class FontSubstRule
 	{
-		internal readonly FontData sourceFont;
-		internal readonly FontData destFont;
-		internal readonly FontSubstCondition condition;
-
 		public FontSubstRule(FontData sourceFont, FontData destFont, FontSubstCondition condition)
 		{
-			this.sourceFont = sourceFont;
-			this.destFont = destFont;
-			this.condition = condition;
 		}
 	}
 
-	/// <summary>
-	/// The rules are kept per presentation; the stand-in draws all text in one standard font, so
-	/// they change no output.
-	/// </summary>
 	public class FontsManager
 	{
 		public List<FontSubstRule> FontSubstRuleList { get; } = new List<FontSubstRule>();
@@ -75,9 +56,6 @@ namespace Aspose.Slides
 
 	public class SlideSize
 	{
-		/// <summary>
-		/// In points.
-		/// </summary>
 		public SizeF Size { get; internal set; } = new SizeF(720, 540);
 	}
 
@@ -91,10 +69,6 @@ namespace Aspose.Slides
 			_slideSize = slideSize;
 		}
 
-		/// <summary>
-		/// White, with the paragraphs in black, placed and sized by the ratio of the bitmap to
-		/// the slide.
-		/// </summary>
 		public Bitmap GetThumbnail(Size imageSize)
 		{
 			var slide = _slideSize.Size;
@@ -142,22 +116,20 @@ namespace Aspose.Slides
 		public SlideSize SlideSize { get; } = new SlideSize();
 		public FontsManager FontsManager { get; } = new FontsManager();
 
-		/// <summary>
-		/// The format is taken from the bytes.
-		/// </summary>
+		// The format comes from the bytes.
 		public Presentation(byte[] data)
 		{
 			var zip = Shared.readZip(data);
 			var ole = Shared.readOle(data);
 			if (zip != null && zip.TryGetValue("ppt/presentation.xml", out var presentation))
 			{
-				var size = XDocument.Parse(Encoding.UTF8.GetString(presentation)).Descendants(P + "sldSz").First();
+				var size = XDocument.Load(new MemoryStream(presentation)).Descendants(P + "sldSz").First();
 				SlideSize.Size = new SizeF((int)size.Attribute("cx") / 12700f, (int)size.Attribute("cy") / 12700f);
 				var slideName = new Regex(@"^ppt/slides/slide(\d+)\.xml$");
 				foreach (var part in zip.Where(e => slideName.IsMatch(e.Key)).OrderBy(e => int.Parse(slideName.Match(e.Key).Groups[1].Value)))
 				{
 					var slide = new Slide(SlideSize);
-					slide.paragraphs.AddRange(XDocument.Parse(Encoding.UTF8.GetString(part.Value)).Descendants(A + "p")
+					slide.paragraphs.AddRange(XDocument.Load(new MemoryStream(part.Value)).Descendants(A + "p")
 							.Select(p => string.Concat(p.Descendants(A + "t").Select(t => t.Value))));
 					Slides.Add(slide);
 				}
@@ -172,10 +144,7 @@ namespace Aspose.Slides
 			}
 		}
 
-		/// <summary>
-		/// A record is 2 bytes of version and instance (version 0xF: a container), 2 of type and 4
-		/// of length. Text atoms count only inside a Slide container.
-		/// </summary>
+		// Version (0xF: a container) and instance, type, length; text counts only in a Slide.
 		void readRecords(byte[] d, int start, int end, Slide slide)
 		{
 			for (var pos = start; pos + 8 <= end;)
@@ -207,9 +176,6 @@ namespace Aspose.Slides
 			Save(stream, saveFormat, new PdfOptions());
 		}
 
-		/// <summary>
-		/// The options count only for Pdf.
-		/// </summary>
 		public void Save(Stream stream, SaveFormat saveFormat, PdfOptions options)
 		{
 			if (saveFormat == SaveFormat.Pdf)
@@ -218,29 +184,19 @@ namespace Aspose.Slides
 						options.Compliance == PdfCompliance.PdfA1b);
 				return;
 			}
-			var types = new List<(string, string)> { ("ppt/presentation.xml", "application/vnd.openxmlformats-officedocument.presentationml.presentation.main+xml") };
-			var rels = new List<(string, string)>();
-			var parts = new Dictionary<string, string>();
+			var parts = new List<(string, string, string, object)>();
 			var ids = new StringBuilder();
 			for (var i = 0; i < Slides.Count; ++i)
 			{
-				var name = $"slides/slide{i + 1}.xml";
-				types.Add(("ppt/" + name, "application/vnd.openxmlformats-officedocument.presentationml.slide+xml"));
-				rels.Add(("slide", name));
 				ids.Append($"<p:sldId id=\"{256 + i}\" r:id=\"rId{i + 1}\"/>");
-				parts["ppt/" + name] = $"<?xml version=\"1.0\" encoding=\"UTF-8\"?><p:sld xmlns:a=\"{A}\" xmlns:p=\"{P}\"><p:cSld><p:spTree>" +
-						"<p:nvGrpSpPr><p:cNvPr id=\"1\" name=\"\"/><p:cNvGrpSpPr/><p:nvPr/></p:nvGrpSpPr><p:grpSpPr/>" +
-						"<p:sp><p:nvSpPr><p:cNvPr id=\"2\" name=\"Text\"/><p:cNvSpPr txBox=\"1\"/><p:nvPr/></p:nvSpPr><p:spPr/><p:txBody><a:bodyPr/>" +
+				parts.Add(($"ppt/slides/slide{i + 1}.xml", "application/vnd.openxmlformats-officedocument.presentationml.slide+xml", "slide",
+						$"<p:sld xmlns:a=\"{A}\" xmlns:p=\"{P}\"><p:cSld><p:spTree><p:sp><p:txBody><a:bodyPr/>" +
 						string.Concat(Slides[i].paragraphs.Select(p => $"<a:p><a:r><a:t>{Shared.xmlEscape(p)}</a:t></a:r></a:p>")) +
-						"</p:txBody></p:sp></p:spTree></p:cSld></p:sld>";
+						"</p:txBody></p:sp></p:spTree></p:cSld></p:sld>"));
 			}
-			parts["[Content_Types].xml"] = Shared.contentTypes(types.ToArray());
-			parts["_rels/.rels"] = Shared.relationships(("officeDocument", "ppt/presentation.xml"));
-			parts["ppt/presentation.xml"] = $"<?xml version=\"1.0\" encoding=\"UTF-8\"?><p:presentation xmlns:p=\"{P}\" xmlns:r=\"{Shared.relationshipsNs}\">" +
-					$"<p:sldIdLst>{ids}</p:sldIdLst><p:sldSz cx=\"{(int)(SlideSize.Size.Width * 12700)}\" cy=\"{(int)(SlideSize.Size.Height * 12700)}\"/>" +
-					"<p:notesSz cx=\"6858000\" cy=\"9144000\"/></p:presentation>";
-			parts["ppt/_rels/presentation.xml.rels"] = Shared.relationships(rels.ToArray());
-			Shared.writeZip(stream, parts);
+			Shared.writePackage(stream, "ppt/presentation.xml", "application/vnd.openxmlformats-officedocument.presentationml.presentation.main+xml",
+					$"<p:presentation xmlns:p=\"{P}\" xmlns:r=\"{Shared.relationshipsNs}\"><p:sldIdLst>{ids}</p:sldIdLst>" +
+					$"<p:sldSz cx=\"{(int)(SlideSize.Size.Width * 12700)}\" cy=\"{(int)(SlideSize.Size.Height * 12700)}\"/></p:presentation>", parts);
 		}
 	}
 }
@@ -249,9 +205,7 @@ namespace Aspose.Slides.Export
 {
 	public enum SaveFormat { Pptx, Pdf }
 
-	/// <summary>
-	/// No compliance is the default, 0.
-	/// </summary>
+	// 0 is no compliance.
 	public enum PdfCompliance { PdfA1b = 1 }
 
 	public class PdfOptions

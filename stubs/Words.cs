@@ -1,6 +1,5 @@
-// Stand-in for Aspose.Words, which is not served here: it reads and writes the text document
-// formats itself, in plain form (paragraphs, page sizes, images), with only the members that
-// src/TextDocConverter.cs calls.
+// Stand-in for Aspose.Words (not served here): text documents read and written in plain form
+// (paragraphs, page sizes, images), with the members that src/TextDocConverter.cs calls.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -23,16 +22,12 @@ namespace Aspose.Words
 
 	public enum Orientation { Portrait, Landscape }
 
-	/// <summary>
-	/// An LCID; the stand-in's output does not depend on it.
-	/// </summary>
+	// An LCID; no output depends on it.
 	public enum EditingLanguage { }
 
+	// Refuses every licence.
 	public class License
 	{
-		/// <summary>
-		/// The stand-in has no licensing: every licence is refused.
-		/// </summary>
 		public void SetLicense(Stream stream)
 		{
 			throw new InvalidOperationException("The stand-in accepts no licence.");
@@ -55,21 +50,16 @@ namespace Aspose.Words
 	public class Document
 	{
 		static readonly XNamespace W = "http://schemas.openxmlformats.org/wordprocessingml/2006/main";
-		static readonly Regex _rtfControl = new Regex(@"\G\\(?:([a-z]+)(-?\d+)? ?|'([0-9a-fA-F]{2})|(.))");
+		static readonly Regex _rtfToken = new Regex(@"\\([a-z]+)(-?\d+)? ?|\\'([0-9a-fA-F]{2})|\\(.)|(.)", RegexOptions.Singleline);
 		readonly List<(string name, byte[] data)> _images = new List<(string, byte[])>();
 
 		public LoadFormat OriginalLoadFormat { get; }
-		/// <summary>
-		/// The names of the signature entries found in the file.
-		/// </summary>
+		// The signature entries' names.
 		public List<string> DigitalSignatures { get; } = new List<string>();
 		public bool HasMacros { get; private set; }
 		public List<Section> Sections { get; } = new List<Section> { new Section() };
 
-		/// <summary>
-		/// The format is taken from the bytes. Documents without page data keep one Letter
-		/// portrait section.
-		/// </summary>
+		// The format comes from the bytes; without page data, one Letter portrait section.
 		public Document(Stream stream, LoadOptions loadOptions)
 		{
 			var data = Shared.readAll(stream);
@@ -79,14 +69,14 @@ namespace Aspose.Words
 			if (ole != null)
 			{
 				OriginalLoadFormat = LoadFormat.Doc;
-				DigitalSignatures.AddRange(ole.Keys.Where(k => k == "_signatures" || k == "_xmlsignatures"));
+				DigitalSignatures.AddRange(Shared.signatures(ole.Keys));
 				HasMacros = ole.ContainsKey("Macros");
 				loadDoc(ole);
 			}
 			else if (zip != null && zip.ContainsKey("word/document.xml"))
 			{
 				OriginalLoadFormat = LoadFormat.Docx;
-				DigitalSignatures.AddRange(zip.Keys.Where(k => k.StartsWith("_xmlsignatures/")));
+				DigitalSignatures.AddRange(Shared.signatures(zip.Keys));
 				HasMacros = zip.ContainsKey("word/vbaProject.bin");
 				loadDocx(zip);
 			}
@@ -94,13 +84,10 @@ namespace Aspose.Words
 					Encoding.ASCII.GetString(mimeType) == "application/vnd.oasis.opendocument.text")
 			{
 				OriginalLoadFormat = LoadFormat.Odt;
-				var content = XDocument.Parse(Encoding.UTF8.GetString(zip["content.xml"]));
 				XNamespace t = "urn:oasis:names:tc:opendocument:xmlns:text:1.0";
-				foreach (var e in content.Descendants().Where(e => e.Name == t + "p" || e.Name == t + "h"))
-				{
-					add(e.Value);
-				}
-				_images.AddRange(zip.Where(e => e.Key.StartsWith("Pictures/")).Select(e => (Path.GetFileName(e.Key), e.Value)));
+				Sections[0].paragraphs.AddRange(XDocument.Load(new MemoryStream(zip["content.xml"])).Descendants()
+						.Where(e => e.Name == t + "p" || e.Name == t + "h").Select(e => e.Value));
+				addImages(zip, "Pictures/");
 			}
 			else if (zip != null)
 			{
@@ -144,9 +131,7 @@ namespace Aspose.Words
 			Sections[Sections.Count - 1].paragraphs.Add(paragraph);
 		}
 
-		/// <summary>
-		/// The main text from the piece table of the CLX in the table stream.
-		/// </summary>
+		// The main text, through the piece table of the CLX.
 		void loadDoc(Dictionary<string, byte[]> ole)
 		{
 			if (!ole.TryGetValue("WordDocument", out var wd))
@@ -173,46 +158,27 @@ namespace Aspose.Words
 							Encoding.Unicode.GetString(wd, (int)fc, 2 * (end - start)));
 				}
 			}
-			// A field is 0x13 code 0x14 result 0x15; the code is dropped, the result kept.
-			var fields = new Stack<bool>();
-			var paragraph = new StringBuilder();
-			foreach (var c in text.ToString())
+			// A field is 0x13 code 0x14 result 0x15: the innermost first, each gives way to its result.
+			var main = text.ToString();
+			for (var last = ""; last != main;)
 			{
-				if (c == '\x13')
-				{
-					fields.Push(true);
-				}
-				else if (c == '\x14' && fields.Count > 0)
-				{
-					fields.Pop();
-					fields.Push(false);
-				}
-				else if (c == '\x15' && fields.Count > 0)
-				{
-					fields.Pop();
-				}
-				else if (c == '\r' && !fields.Contains(true))
-				{
-					add(paragraph.ToString());
-					paragraph.Clear();
-				}
-				else if ((c >= ' ' || c == '\t') && !fields.Contains(true))
-				{
-					paragraph.Append(c);
-				}
+				last = main;
+				main = Regex.Replace(main, @"\x13[^\x13\x14\x15]*(?:\x14([^\x13\x15]*))?\x15", "$1");
 			}
-			if (paragraph.Length > 0)
+			addText(Regex.Replace(main, @"[\x00-\x08\x0A-\x0C\x0E-\x1F]", ""));
+		}
+
+		void addText(string text)
+		{
+			foreach (var paragraph in text.TrimEnd('\r').Split('\r'))
 			{
-				add(paragraph.ToString());
+				add(paragraph);
 			}
 		}
 
-		/// <summary>
-		/// A paragraph's sectPr ends its section; the body's own sectPr sets the last one.
-		/// </summary>
 		void loadDocx(Dictionary<string, byte[]> zip)
 		{
-			var body = XDocument.Parse(Encoding.UTF8.GetString(zip["word/document.xml"])).Root.Element(W + "body");
+			var body = XDocument.Load(new MemoryStream(zip["word/document.xml"])).Root.Element(W + "body");
 			foreach (var p in body.Descendants(W + "p"))
 			{
 				add(string.Concat(p.Descendants().Select(e => e.Name == W + "t" ? e.Value : e.Name == W + "tab" ? "\t" : "")));
@@ -224,7 +190,12 @@ namespace Aspose.Words
 				}
 			}
 			setPage(body.Element(W + "sectPr"));
-			_images.AddRange(zip.Where(e => e.Key.StartsWith("word/media/")).Select(e => (Path.GetFileName(e.Key), e.Value)));
+			addImages(zip, "word/media/");
+		}
+
+		void addImages(Dictionary<string, byte[]> zip, string folder)
+		{
+			_images.AddRange(zip.Where(e => e.Key.StartsWith(folder)).Select(e => (Path.GetFileName(e.Key), e.Value)));
 		}
 
 		void setPage(XElement sectPr)
@@ -239,120 +210,51 @@ namespace Aspose.Words
 			}
 		}
 
-		/// <summary>
-		/// Groups that hold no body text are skipped; \uN is followed by one fallback character,
-		/// which is dropped.
-		/// </summary>
+		// Skips the groups without body text, and the fallback character after \uN.
 		void loadRtf(string rtf)
 		{
 			var page = Sections[0].PageSetup;
 			var groups = new Stack<bool>();
-			var skip = false;
-			var fallback = false;
-			var paragraph = new StringBuilder();
-			for (var i = 0; i < rtf.Length; ++i)
+			bool skip = false, fallback = false;
+			var text = new StringBuilder();
+			foreach (Match m in _rtfToken.Matches(rtf))
 			{
-				string s = null;
-				if (rtf[i] == '{' || rtf[i] == '}')
+				string word = m.Groups[1].Value, symbol = m.Groups[4].Value, c = m.Groups[5].Value;
+				var n = m.Groups[2].Success ? int.Parse(m.Groups[2].Value) : 0;
+				if (c == "{")
 				{
-					if (rtf[i] == '{')
-					{
-						groups.Push(skip);
-					}
-					else if (groups.Count > 0)
-					{
-						skip = groups.Pop();
-					}
-					continue;
+					groups.Push(skip);
 				}
-				else if (rtf[i] != '\\')
-				{
-					s = rtf[i] == '\r' || rtf[i] == '\n' ? null : rtf[i].ToString();
-				}
-				else
-				{
-					var m = _rtfControl.Match(rtf, i);
-					i += m.Length - 1;
-					var n = m.Groups[2].Success ? int.Parse(m.Groups[2].Value) : 0;
-					if (m.Groups[3].Success)
-					{
-						s = Shared.cp1252.GetString(new[] { Convert.ToByte(m.Groups[3].Value, 16) });
-					}
-					else if (m.Groups[4].Success)
-					{
-						s = m.Groups[4].Value == "~" ? "\u00A0" : "\\{}".Contains(m.Groups[4].Value) ? m.Groups[4].Value : null;
-						skip |= m.Groups[4].Value == "*";
-					}
-					switch (m.Groups[1].Value)
-					{
-						case "fonttbl": case "colortbl": case "stylesheet": case "info": case "pict":
-							skip = true;
-							break;
-						case "par": case "line":
-							if (!skip)
-							{
-								add(paragraph.ToString());
-								paragraph.Clear();
-							}
-							break;
-						case "tab":
-							s = "\t";
-							break;
-						case "u":
-							if (!skip)
-							{
-								paragraph.Append((char)(n < 0 ? n + 65536 : n));
-							}
-							fallback = true;
-							continue;
-						case "paperw": case "pgwsxn":
-							page.PageWidth = n / 20.0;
-							break;
-						case "paperh": case "pghsxn":
-							page.PageHeight = n / 20.0;
-							break;
-						case "landscape": case "lndscpsxn":
-							page.Orientation = Orientation.Landscape;
-							break;
-					}
-				}
+				skip = c == "}" ? groups.Count > 0 && groups.Pop() : skip || symbol == "*" || Regex.IsMatch(word, "^(fonttbl|colortbl|stylesheet|info|pict)$");
+				page.PageWidth = word == "paperw" || word == "pgwsxn" ? n / 20.0 : page.PageWidth;
+				page.PageHeight = word == "paperh" || word == "pghsxn" ? n / 20.0 : page.PageHeight;
+				page.Orientation = word == "landscape" || word == "lndscpsxn" ? Orientation.Landscape : page.Orientation;
+				var s = m.Groups[3].Success ? Shared.cp1252.GetString(new[] { Convert.ToByte(m.Groups[3].Value, 16) }) :
+						word == "par" || word == "line" ? "\r" : word == "tab" ? "\t" : word == "u" ? ((char)n).ToString() : symbol == "~" ? "\u00A0" :
+						symbol.Length == 1 && "\\{}".Contains(symbol) ? symbol : c.Length == 1 && !"{}\r\n".Contains(c) ? c : null;
 				if (s != null && !skip && !fallback)
 				{
-					paragraph.Append(s);
+					text.Append(s);
 				}
-				fallback &= s == null;
+				fallback = word == "u" || fallback && s == null;
 			}
-			if (paragraph.Length > 0)
-			{
-				add(paragraph.ToString());
-			}
+			addText(text.ToString());
 		}
 
-		/// <summary>
-		/// Paragraphs break at block elements and br. findImage gives an img src's file name and
-		/// bytes, or nulls when it cannot be found; a data: URI is decoded here.
-		/// </summary>
+		// findImage gives a src's file name and bytes, or nulls.
 		void loadHtml(string html, Func<string, (string name, byte[] data)> findImage)
 		{
 			var page = new HtmlDocument();
 			page.LoadHtml(html);
-			var paragraph = new StringBuilder();
-			void flush()
-			{
-				var s = Regex.Replace(paragraph.ToString(), @"\s+", " ").Trim();
-				if (s.Length > 0)
-				{
-					add(s);
-				}
-				paragraph.Clear();
-			}
+			// Block elements and br mark paragraph ends with \0.
+			var text = new StringBuilder();
 			void walk(HtmlNode node)
 			{
 				foreach (var n in node.ChildNodes)
 				{
 					if (n.NodeType == HtmlNodeType.Text)
 					{
-						paragraph.Append(HtmlEntity.DeEntitize(n.InnerText));
+						text.Append(HtmlEntity.DeEntitize(n.InnerText));
 					}
 					else if (n.Name == "img")
 					{
@@ -368,21 +270,15 @@ namespace Aspose.Words
 					}
 					else if (n.NodeType == HtmlNodeType.Element && !Regex.IsMatch(n.Name, "^(head|script|style)$"))
 					{
-						var block = Regex.IsMatch(n.Name, "^(p|div|br|h[1-6]|li|t[rdh]|pre|blockquote|d[dt])$");
-						if (block)
-						{
-							flush();
-						}
+						var end = Regex.IsMatch(n.Name, "^(p|div|br|h[1-6]|li|t[rdh]|pre|blockquote|d[dt])$") ? "\0" : "";
+						text.Append(end);
 						walk(n);
-						if (block)
-						{
-							flush();
-						}
+						text.Append(end);
 					}
 				}
 			}
 			walk(page.DocumentNode);
-			flush();
+			Sections[0].paragraphs.AddRange(text.ToString().Split('\0').Select(p => Regex.Replace(p, @"\s+", " ").Trim()).Where(p => p.Length > 0));
 		}
 
 		public void RemoveMacros()
@@ -404,7 +300,7 @@ namespace Aspose.Words
 					body.Append(string.Join("\r\n", paragraphs()));
 					break;
 				case SaveFormat.Rtf:
-					body.Append("{\\rtf1\\ansi\\deff0{\\fonttbl{\\f0 Helvetica;}}\n");
+					body.Append("{\\rtf1\\ansi\n");
 					foreach (var section in Sections)
 					{
 						var page = section.PageSetup;
@@ -427,16 +323,12 @@ namespace Aspose.Words
 					Save(stream, new HtmlSaveOptions(saveFormat));
 					return;
 			}
-			var bytes = Encoding.UTF8.GetBytes(body.ToString());
-			stream.Write(bytes, 0, bytes.Length);
+			Shared.writeText(stream, body.ToString());
 		}
 
-		/// <summary>
-		/// The last paragraph of each section but the last carries that section's sectPr.
-		/// </summary>
 		void saveDocx(Stream stream)
 		{
-			var body = new StringBuilder($"<?xml version=\"1.0\" encoding=\"UTF-8\"?><w:document xmlns:w=\"{W}\"><w:body>");
+			var body = new StringBuilder($"<w:document xmlns:w=\"{W}\"><w:body>");
 			for (var k = 0; k < Sections.Count; ++k)
 			{
 				var page = Sections[k].PageSetup;
@@ -451,18 +343,10 @@ namespace Aspose.Words
 				}
 				body.Append(last ? sectPr : "");
 			}
-			Shared.writeZip(stream, new Dictionary<string, string>
-			{
-				["[Content_Types].xml"] = Shared.contentTypes(("word/document.xml", "application/vnd.openxmlformats-officedocument.wordprocessingml.document.main+xml")),
-				["_rels/.rels"] = Shared.relationships(("officeDocument", "word/document.xml")),
-				["word/document.xml"] = body.Append("</w:body></w:document>").ToString()
-			});
+			Shared.writePackage(stream, "word/document.xml", "application/vnd.openxmlformats-officedocument.wordprocessingml.document.main+xml",
+					body.Append("</w:body></w:document>").ToString(), new List<(string, string, string, object)>());
 		}
 
-		/// <summary>
-		/// Html writes the images into ImagesFolder, or into the stream that the callback gives,
-		/// or, without ImagesFolder, inline as data: URIs. Mhtml puts them in the MIME message.
-		/// </summary>
 		public void Save(Stream stream, HtmlSaveOptions saveOptions)
 		{
 			var mhtml = saveOptions.saveFormat == SaveFormat.Mhtml;
@@ -478,7 +362,7 @@ namespace Aspose.Words
 				var src = mhtml ? name : $"data:{MimeTypes.GetMimeType(name)};base64,{Convert.ToBase64String(data)}";
 				if (!mhtml && saveOptions.ImagesFolder != null)
 				{
-					var args = new ImageSavingArgs(name);
+					var args = new ImageSavingArgs { ImageFileName = name };
 					saveOptions.ImageSavingCallback?.ImageSaving(args);
 					if (args.ImageStream == null)
 					{
@@ -486,7 +370,7 @@ namespace Aspose.Words
 					}
 					using (var s = args.ImageStream ?? File.Create(Path.Combine(saveOptions.ImagesFolder, name)))
 					{
-						s.Write(data, 0, data.Length);
+						s.Write(data);
 					}
 					src = saveOptions.ImagesFolder + "/" + name;
 				}
@@ -495,8 +379,7 @@ namespace Aspose.Words
 			html.Append("</body></html>\n");
 			if (!mhtml)
 			{
-				var bytes = Encoding.UTF8.GetBytes(html.ToString());
-				stream.Write(bytes, 0, bytes.Length);
+				Shared.writeText(stream, html.ToString());
 				return;
 			}
 			var related = new MultipartRelated();
@@ -524,9 +407,6 @@ namespace Aspose.Words.Loading
 
 	public class LoadOptions
 	{
-		/// <summary>
-		/// The folder that relative image paths in HTML are read from.
-		/// </summary>
 		public string BaseUri { get; set; }
 		public LanguagePreferences LanguagePreferences { get; } = new LanguagePreferences();
 	}
@@ -536,15 +416,8 @@ namespace Aspose.Words.Saving
 {
 	public class ImageSavingArgs
 	{
-		internal ImageSavingArgs(string imageFileName)
-		{
-			ImageFileName = imageFileName;
-		}
-
-		public string ImageFileName { get; }
-		/// <summary>
-		/// Set by the callback to take the image's bytes; closed after they are written.
-		/// </summary>
+		public string ImageFileName { get; internal set; }
+		// Closed after the image is written.
 		public Stream ImageStream { get; set; }
 	}
 
@@ -557,12 +430,7 @@ namespace Aspose.Words.Saving
 	{
 		internal readonly SaveFormat saveFormat;
 
-		public HtmlSaveOptions()
-			: this(SaveFormat.Html)
-		{
-		}
-
-		public HtmlSaveOptions(SaveFormat saveFormat)
+		public HtmlSaveOptions(SaveFormat saveFormat = SaveFormat.Html)
 		{
 			this.saveFormat = saveFormat;
 		}
@@ -575,10 +443,7 @@ namespace Aspose.Words.Saving
 
 namespace Aspose.Words.Fonts
 {
-	/// <summary>
-	/// Kept for the converter: the stand-in's PDF draws all text in one standard font, so these
-	/// settings change no output.
-	/// </summary>
+	// Kept, but the stand-in's PDF draws all text in one standard font: they change no output.
 	public class FontSettings
 	{
 		public static FontSettings DefaultInstance { get; } = new FontSettings();
@@ -598,11 +463,8 @@ namespace Aspose.Words.Fonts
 
 	public class TableSubstitutionRule
 	{
-		readonly Dictionary<string, string[]> _substitutes = new Dictionary<string, string[]>();
-
 		public void AddSubstitutes(string originalFontName, string[] substituteFontNames)
 		{
-			_substitutes[originalFontName] = substituteFontNames;
 		}
 	}
 }

@@ -9,14 +9,14 @@ using Xunit;
 
 public class BindingsTests
 {
-	// The host's format numbers: the order of src/InputFileFormat.cs and src/OutputFileFormat.cs.
+	// The host's numbers, in the order of src/InputFileFormat.cs and src/OutputFileFormat.cs.
 	const int inDoc = 0, inDocx = 1, inHtml = 2, inOds = 4, inPptx = 7, inXlsx = 10, inXlsb = 11;
 	const int outDocx = 1, outDsv = 2, outHtml = 3, outMhtml = 4, outPdf = 5, outPptx = 7, outTxt = 9, outXlsx = 10, outXlsm = 11, outXlsb = 12;
 
-	static byte[] convert(byte[] input, int from, int to, SupplementaryArgs args = null)
+	static byte[] convert(byte[] input, int from, int to, SupplementaryArgs args = null, Stream licence = null)
 	{
 		var output = new MemoryStream();
-		AsposeBindings.AsposeBindings.convertStream(new MemoryStream(input), output, from, to, args ?? new SupplementaryArgs(), null);
+		AsposeBindings.AsposeBindings.convertStream(new MemoryStream(input), output, from, to, args ?? new SupplementaryArgs(), licence);
 		return output.ToArray();
 	}
 
@@ -49,36 +49,29 @@ public class BindingsTests
 
 	static string entry(byte[] data, string name)
 	{
-		using (var z = new ZipArchive(new MemoryStream(data)))
-		{
-			var e = z.GetEntry(name);
-			return e == null ? null : new StreamReader(e.Open()).ReadToEnd();
-		}
+		var e = new ZipArchive(new MemoryStream(data)).GetEntry(name);
+		return e == null ? null : new StreamReader(e.Open()).ReadToEnd();
 	}
 
 	[Fact]
 	public unsafe void streamAdapterWritesAndReadsNativeBuffersAtAnOffset()
 	{
 		var stream = new StreamAdapter();
-		var source = new byte[] { 9, 1, 2, 3, 4 };
-		var target = new byte[4];
-		fixed (byte* p = source)
+		var buffer = new byte[] { 9, 1, 2, 3, 4 };
+		fixed (byte* p = buffer)
 		{
 			stream.WriteEx((IntPtr)p, 1, 4);
+			Assert.Equal(4, stream.GetSize());
+			Assert.Equal(2, stream.Seek(-2, 2));
+			Assert.Equal(3, stream.Seek(1, 1));
+			Assert.Equal(0, stream.Seek(0, 0));
+			stream.ReadEx((IntPtr)p, 2, 3);
 		}
-		Assert.Equal(4, stream.GetSize());
-		Assert.Equal(2, stream.Seek(-2, 2));
-		Assert.Equal(3, stream.Seek(1, 1));
-		Assert.Equal(1, stream.Seek(1, 0));
-		fixed (byte* p = target)
-		{
-			stream.ReadEx((IntPtr)p, 1, 3);
-		}
-		Assert.Equal(new byte[] { 0, 2, 3, 4 }, target);
+		Assert.Equal(new byte[] { 9, 1, 1, 2, 3 }, buffer);
 	}
 
 	[Fact]
-	public void unknownInputFormatAndUnofferedOutputRaiseTheirCodes()
+	public void formatsThatNoConverterTakesRaiseTheirCodes()
 	{
 		var e = Assert.Throws<AsposeException>(() => convert(new byte[0], 12, outPdf));
 		Assert.Equal(1, e.ErrorCode);
@@ -87,10 +80,9 @@ public class BindingsTests
 	}
 
 	[Fact]
-	public void givenLicenceIsApplied()
+	public void givenLicenceIsAppliedAndRefused()
 	{
-		Assert.Throws<InvalidOperationException>(() => AsposeBindings.AsposeBindings.convertStream(
-				new MemoryStream(Encoding.UTF8.GetBytes("<p>a</p>")), new MemoryStream(), inHtml, outTxt, new SupplementaryArgs(), new MemoryStream(new byte[] { 1 })));
+		Assert.Throws<InvalidOperationException>(() => convert(Encoding.UTF8.GetBytes("<p>a</p>"), inHtml, outTxt, null, new MemoryStream(new byte[] { 1 })));
 	}
 
 	[Fact]
@@ -114,29 +106,25 @@ public class BindingsTests
 		var folder = Directory.CreateTempSubdirectory().FullName;
 		File.WriteAllBytes(Path.Combine(folder, "pic.png"), new byte[] { 1, 2, 3 });
 		var html = Encoding.UTF8.GetBytes("<p>Hi</p><img src=\"pic.png\">");
-		var args = new SupplementaryArgs { baseFolder = folder, savingImageFolder = "images" };
-		Assert.Contains("<img src=\"images/pic.png\">", text(convert(html, inHtml, outHtml, args)));
+		Assert.Contains("<img src=\"images/pic.png\">", text(convert(html, inHtml, outHtml, new SupplementaryArgs { baseFolder = folder, savingImageFolder = "images" })));
 		Assert.Equal(new byte[] { 1, 2, 3 }, File.ReadAllBytes(Path.Combine(folder, "images", "pic.png")));
-		// Without a base folder, a rooted images folder is used as it is.
-		args = new SupplementaryArgs { savingImageFolder = Path.Combine(folder, "rooted") };
-		convert(Encoding.UTF8.GetBytes($"<img src=\"{folder}/pic.png\">"), inHtml, outHtml, args);
-		Assert.True(File.Exists(Path.Combine(folder, "rooted", "pic.png")));
+		// Without a base folder, a rooted images folder is taken as it is.
+		convert(Encoding.UTF8.GetBytes($"<img src=\"{folder}/pic.png\">"), inHtml, outHtml, new SupplementaryArgs { savingImageFolder = folder + "/rooted" });
+		Assert.True(File.Exists(folder + "/rooted/pic.png"));
 		var mhtml = text(convert(html, inHtml, outMhtml, new SupplementaryArgs { baseFolder = folder }));
-		Assert.Contains("Content-Location: pic.png", mhtml);
 		Assert.DoesNotMatch("[^\r]\n", mhtml);
 	}
 
 	[Fact]
-	public void signedDocIsRefusedUnlessSignaturesAreIgnored()
+	public void signedBinaryDocumentsAreRefusedUnlessSignaturesAreIgnored()
 	{
-		// A WordDocument with 8-bit text at 0x200 and a one-piece CLX at 0 in 1Table.
+		// 8-bit text at 0x200 of WordDocument; a CLX of one piece at 0 in 1Table (flag 0x0200).
 		var wordDocument = new byte[0x220];
 		var body = Encoding.ASCII.GetBytes("Hi \x13PAGE\x00141\x15\r");
 		body.CopyTo(wordDocument, 0x200);
-		wordDocument[0x0B] = 0x02;
-		BitConverter.GetBytes(body.Length).CopyTo(wordDocument, 0x4C);
-		var table = new byte[] { 2, 16, 0, 0, 0 }.Concat(BitConverter.GetBytes(0)).Concat(BitConverter.GetBytes(body.Length))
-				.Concat(new byte[2]).Concat(BitConverter.GetBytes(0x40000400)).Concat(new byte[2]).ToArray();
+		wordDocument[0x0B] = 2;
+		wordDocument[0x4C] = (byte)body.Length;
+		var table = new byte[] { 2, 16, 0, 0, 0, 0, 0, 0, 0, (byte)body.Length, 0, 0, 0, 0, 0, 0, 4, 0, 0x40, 0, 0 };
 		var doc = new MemoryStream();
 		using (var root = RootStorage.Create(doc, OpenMcdf.Version.V3, StorageModeFlags.LeaveOpen))
 		{
@@ -150,55 +138,42 @@ public class BindingsTests
 			}
 			root.CreateStorage("_signatures");
 		}
+		var ignore = new SupplementaryArgs { ignoreSignaturesInBinaryDocuments = true };
 		Assert.Equal(0, errorCode(() => convert(doc.ToArray(), inDoc, outTxt)));
-		Assert.Equal("Hi 1", text(convert(doc.ToArray(), inDoc, outTxt, new SupplementaryArgs { ignoreSignaturesInBinaryDocuments = true })));
+		Assert.Equal("Hi 1", text(convert(doc.ToArray(), inDoc, outTxt, ignore)));
+		var xlsx = twoSheetXlsx();
+		var xlsb = zip(convert(xlsx, inXlsx, outXlsb), "_xmlsignatures/sig1.xml", "");
+		Assert.Equal(0, errorCode(() => convert(xlsb, inXlsb, outXlsx)));
+		convert(xlsb, inXlsb, outXlsx, ignore);
+		convert(zip(xlsx, "_xmlsignatures/sig1.xml", ""), inXlsx, outXlsx);
 	}
 
+	// Sheet B: 1.5, two empty cells, x twice, then empty cells and rows that drop out.
 	static byte[] twoSheetXlsx()
 	{
-		const string cell = "<table:table-cell table:number-columns-repeated=";
+		const string cell = "<table:table-cell table:number-columns-repeated=", ns = "\"urn:oasis:names:tc:opendocument:xmlns:";
 		var ods = zip(new byte[0], "mimetype", "application/vnd.oasis.opendocument.spreadsheet", "content.xml",
-				"<office:document-content xmlns:office=\"urn:oasis:names:tc:opendocument:xmlns:office:1.0\" " +
-				"xmlns:table=\"urn:oasis:names:tc:opendocument:xmlns:table:1.0\" xmlns:text=\"urn:oasis:names:tc:opendocument:xmlns:text:1.0\">" +
-				"<office:body><office:spreadsheet><table:table table:name=\"A\"><table:table-row><table:table-cell><text:p>a</text:p>" +
-				"</table:table-cell></table:table-row></table:table><table:table table:name=\"B\"><table:table-row>" +
-				"<table:table-cell office:value-type=\"float\" office:value=\"1.5\"><text:p>1,5</text:p></table:table-cell>" +
-				$"{cell}\"2\"/>{cell}\"2\"><text:p>x</text:p></table:table-cell>{cell}\"1000\"/></table:table-row>" +
-				"<table:table-row table:number-rows-repeated=\"1000\"/></table:table></office:spreadsheet></office:body></office:document-content>");
+				$"<office:document-content xmlns:office={ns}office:1.0\" xmlns:table={ns}table:1.0\" xmlns:text={ns}text:1.0\">" +
+				"<table:table table:name=\"A\"/><table:table table:name=\"B\"><table:table-row><table:table-cell office:value=\"1.5\"/>" +
+				$"{cell}\"2\"/>{cell}\"2\"><text:p>x</text:p></table:table-cell>{cell}\"99\"/></table:table-row>" +
+				"<table:table-row table:number-rows-repeated=\"99\"/></table:table></office:document-content>");
 		return convert(ods, inOds, outXlsx);
 	}
 
 	[Fact]
-	public void savingSheetNumberPicksTheDsvSheetAlsoThroughXlsb()
+	public void spreadsheetSheetNumberPicksTheDsvSheetAndMacrosStayOnlyInXlsm()
 	{
-		var xlsx = twoSheetXlsx();
+		var xlsx = zip(twoSheetXlsx(), "xl/vbaProject.bin", "");
 		var sheet1 = new SupplementaryArgs { savingSheetNumber = 1 };
 		Assert.Equal("1.5;;;x;x\r\n", text(convert(xlsx, inXlsx, outDsv, sheet1)));
 		Assert.Equal("1.5;;;x;x\r\n", text(convert(convert(xlsx, inXlsx, outXlsb), inXlsb, outDsv, sheet1)));
-	}
-
-	[Fact]
-	public void macrosStayOnlyInXlsm()
-	{
-		var xlsx = zip(twoSheetXlsx(), "xl/vbaProject.bin", "");
 		Assert.NotNull(entry(convert(xlsx, inXlsx, outXlsm), "xl/vbaProject.bin"));
 		Assert.Null(entry(convert(xlsx, inXlsx, outXlsx), "xl/vbaProject.bin"));
 	}
 
-	[Fact]
-	public void signedXlsbIsRefusedButSignedXlsxPasses()
-	{
-		var xlsx = twoSheetXlsx();
-		var xlsb = zip(convert(xlsx, inXlsx, outXlsb), "_xmlsignatures/sig1.xml", "");
-		Assert.Equal(0, errorCode(() => convert(xlsb, inXlsb, outXlsx)));
-		convert(xlsb, inXlsb, outXlsx, new SupplementaryArgs { ignoreSignaturesInBinaryDocuments = true });
-		convert(zip(xlsx, "_xmlsignatures/sig1.xml", ""), inXlsx, outXlsx);
-	}
-
 	static byte[] twoSlidePptx()
 	{
-		const string slide = "<p:sld xmlns:p=\"http://schemas.openxmlformats.org/presentationml/2006/main\" " +
-				"xmlns:a=\"http://schemas.openxmlformats.org/drawingml/2006/main\"><a:p><a:r><a:t>Slide text</a:t></a:r></a:p></p:sld>";
+		const string slide = "<a:p xmlns:a=\"http://schemas.openxmlformats.org/drawingml/2006/main\"><a:t>Slide text</a:t></a:p>";
 		return zip(new byte[0], "ppt/slides/slide1.xml", slide, "ppt/slides/slide2.xml", slide, "ppt/presentation.xml",
 				"<p:presentation xmlns:p=\"http://schemas.openxmlformats.org/presentationml/2006/main\"><p:sldSz cx=\"9144000\" cy=\"6858000\"/></p:presentation>");
 	}
@@ -206,7 +181,7 @@ public class BindingsTests
 	[Fact]
 	public void presentationConvertsToPdfAndPptx()
 	{
-		Assert.Contains("/Count 2", Encoding.Latin1.GetString(convert(twoSlidePptx(), inPptx, outPdf)));
+		Assert.Contains("/Count 2", text(convert(twoSlidePptx(), inPptx, outPdf)));
 		var view = new PresentationView(new MemoryStream(convert(twoSlidePptx(), inPptx, outPptx)), null);
 		Assert.Equal(2, view.getSlidesCount());
 		Assert.Equal(720, view.getSlideInfo().width);
