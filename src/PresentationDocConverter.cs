@@ -61,17 +61,19 @@ namespace AsposeBindings
 						{
 							// PPTX output skips font substitution. Substitution is applied only
 							// for the rendered outputs, PDF and PDF/A.
-							load(inputStream, false).Save(outputStream, SaveFormat.Pptx);
+							using var pres = load(inputStream, false);
+							pres.Save(outputStream, SaveFormat.Pptx);
 							return;
 						}
 					case OutputFileFormat.PDF:
 						{
-							load(inputStream, true).Save(outputStream, Aspose.Slides.Export.SaveFormat.Pdf);
+							using var pres = load(inputStream, true);
+							pres.Save(outputStream, Aspose.Slides.Export.SaveFormat.Pdf);
 							return;
 						}
 					case OutputFileFormat.PDFA1:
 						{
-							var pres = load(inputStream, true);
+							using var pres = load(inputStream, true);
 							var opt = new PdfOptions { Compliance = PdfCompliance.PdfA1b };
 							pres.Save(outputStream, Aspose.Slides.Export.SaveFormat.Pdf, opt);
 							return;

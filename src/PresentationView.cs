@@ -59,7 +59,7 @@ namespace AsposeBindings
 			var size = new System.Drawing.Size(widthPx, heightPx);
 
 			// see also: https://docs.aspose.com/slides/net/working-with-thumbnails-3/
-			var thumbnail = slide.GetThumbnail(size);
+			using var thumbnail = slide.GetThumbnail(size);
 			var rectangle = new System.Drawing.Rectangle(
 					0, 0, thumbnail.Width, thumbnail.Height);
 			var bitmapData = thumbnail.LockBits(

@@ -90,7 +90,7 @@ namespace Aspose.Slides
 		}
 	}
 
-	public interface IPresentation
+	public interface IPresentation : IDisposable
 	{
 		List<Slide> Slides { get; }
 		SlideSize SlideSize { get; }
@@ -169,6 +169,11 @@ namespace Aspose.Slides
 				}
 				pos = body + length;
 			}
+		}
+
+		// Holds no native resources.
+		public void Dispose()
+		{
 		}
 
 		public void Save(Stream stream, SaveFormat saveFormat)
